@@ -412,6 +412,22 @@ static partial class ClubMemory
             _ => { });
     }
 
+    /// Every committed, private region that is neither no-access nor guarded, from VirtualQuery's
+    /// walk of the address space.
+    static IEnumerable<(ulong Start, ulong Size)> PrivateRegions()
+    {
+        ulong address = 0;
+        var length = (IntPtr)Marshal.SizeOf<MemoryBasicInformation>();
+        while (VirtualQuery((IntPtr)(long)address, out var info, length) != IntPtr.Zero)
+        {
+            var start = (ulong)info.BaseAddress.ToInt64();
+            var size = (ulong)info.RegionSize.ToInt64();
+            if (info.State == MemCommit && info.Type == MemPrivate && (info.Protect & (PageNoAccess | PageGuard)) == 0)
+                yield return (start, size);
+            address = start + size;
+        }
+    }
+
     internal static byte[] Read(ulong address, int length) =>
         TryRead(address, length) ?? throw new InvalidOperationException(
             $"couldn't read the game's memory at 0x{address:X}");

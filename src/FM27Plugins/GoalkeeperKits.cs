@@ -350,6 +350,27 @@ public static partial class GoalkeeperKits
         return true;
     }
 
+    /// <summary>
+    /// The goalkeeper kit texture id for a keeper of this team in the factory's match. A new match starts
+    /// afresh and releases the pictures held for the last one.
+    /// </summary>
+    private static string? KitFor(MatchCharacterFactory factory, int teamId, PlayerKitSetup keeperKit)
+    {
+        if (factory.Pointer != _factory)
+        {
+            _factory = factory.Pointer;
+            Sides.Clear();
+            ReleasePictures();
+        }
+        TeamKitSetup? home = factory.m_homeKitSetup, away = factory.m_awayKitSetup;
+        var team = home?.teamID == teamId ? home : away?.teamID == teamId ? away : null;
+        if (team == null)
+            return null;
+        if (!Sides.TryGetValue(teamId, out var side))
+            Sides[teamId] = side = team == home ? "home" : "away";
+        return Pick(team, keeperKit, side);
+    }
+
     private static void Failed(Exception? e)
     {
         // Only the first five failures are logged, to keep one per-character fault from flooding

@@ -53,13 +53,12 @@ public sealed class BridgeApi
 						Headers = new Dictionary<string, string> { [LogoHeader] = found.Generic ? "generic" : "club" },
 					};
 				}
-				// A 12-digit id can exceed uint's range, and this parse then throws
-				// OverflowException, which the filter below does not turn into a 404.
+				// A 12-digit id can exceed uint's range; the parse's OverflowException is a 404 too.
 				return BridgeResponse.Ok(new { ok = true, club = await GameKits.Club(uint.Parse(logo.Groups[1].Value)) });
 			}
-			catch (Exception ex) when (ex is InvalidOperationException or TimeoutException)
+			catch (Exception ex) when (ex is InvalidOperationException or TimeoutException or OverflowException)
 			{
-				throw new BridgeException(status: 404, ex.Message);
+				throw new BridgeException(status: 404, ex is OverflowException ? $"club {logo.Groups[1].Value} isn't in the game's data" : ex.Message);
 			}
 		}
 

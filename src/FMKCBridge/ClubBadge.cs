@@ -1,7 +1,7 @@
 using System.Text.RegularExpressions;
 using FM.UI;
 using SI.Bindable;
-using SI.Bindable.Bindings;
+using static SI.Bindable.Bindings;
 using SI.Core;
 using UnityEngine;
 

@@ -111,7 +111,7 @@ namespace FMKCBridge
                 _nextSearch = Time.unscaledTime + 0.5f;
 
                 var kind = GameScreen.Screen();
-                if (kind == GameScreen.Kind.None)
+                if (kind == GameScreen.Kind.Other)
                 {
                     Leave();
                 }

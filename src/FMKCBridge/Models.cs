@@ -11,6 +11,52 @@ public sealed class OpenedTeam
 	public string? Kit { get; init; }
 }
 
+/// <summary>A club as the game holds it; the kit fields are left out of the club list.</summary>
+public sealed class ClubInfo
+{
+	public string Id { get; init; }
+	public string Name { get; init; }
+	public string FullName { get; init; }
+	public bool Women { get; init; }
+	public LeagueInfo? League { get; init; }
+	public NationInfo? Nation { get; init; }
+	public string[]? Kits { get; init; }
+	public Dictionary<string, KitColours>? Colours { get; init; }
+	public string? Logo { get; init; }
+	/// <summary>The club whose kits this one wears, when it borrows them.</summary>
+	public ClubRef? KitsFrom { get; init; }
+	public bool? AllowLicensedKits { get; init; }
+}
+
+/// <summary>Another club, by id and name.</summary>
+public sealed class ClubRef
+{
+	public string Id { get; init; }
+	public string? Name { get; init; }
+}
+
+public sealed class LeagueInfo
+{
+	public string Id { get; init; }
+	public string Name { get; init; }
+}
+
+public sealed class NationInfo
+{
+	public string Name { get; init; }
+	/// <summary>The nation's 3-letter code, when the game has one.</summary>
+	public string? Code { get; init; }
+}
+
+/// <summary>A league and its clubs, with their kits.</summary>
+public sealed class LeagueData
+{
+	public string Id { get; init; }
+	public string? Name { get; init; }
+	public NationInfo? Nation { get; init; }
+	public List<ClubInfo> Teams { get; init; }
+}
+
 /// <summary>A team as the bridge reports it, with its kits and their colours.</summary>
 public sealed class TeamInfo
 {

@@ -1,0 +1,15 @@
+// Stand-in for BepInEx's ManualLogSource: prints each line on the console, as BepInEx's console log does.
+namespace BepInEx.Logging;
+
+public class ManualLogSource
+{
+    public ManualLogSource(string sourceName) => SourceName = sourceName;
+
+    public string SourceName { get; }
+
+    public void LogInfo(object data) => Write("Info   ", data);
+    public void LogWarning(object data) => Write("Warning", data);
+    public void LogError(object data) => Write("Error  ", data);
+
+    private void Write(string level, object data) => Console.Out.WriteLine($"[{level}:{SourceName}] {data}");
+}
