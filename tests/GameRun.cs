@@ -14,7 +14,8 @@ namespace Tests;
 public sealed class GameRun : IDisposable
 {
     public const string Origin = "https://designer.example";
-    private static readonly string Example = Path.Combine(FindRepo(), "example", "bin",
+    public static readonly string Repo = FindRepo();
+    private static readonly string Example = Path.Combine(Repo, "example", "bin",
         new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0", "Example.dll");
 
     private readonly List<string> _lines = new();
@@ -89,6 +90,17 @@ public sealed class GameRun : IDisposable
                 Monitor.Wait(_lines, left < TimeSpan.FromMilliseconds(200) ? left : TimeSpan.FromMilliseconds(200));
             }
         }
+    }
+
+    /// <summary>Waits until this many lines hold the text.</summary>
+    public List<string> WaitForAll(string text, int count)
+    {
+        for (int after = 0, found = 0; found < count; found++)
+        {
+            var line = WaitFor(text, after: after);
+            after = Lines.IndexOf(line, after) + 1;
+        }
+        return Lines.Where(l => l.Contains(text)).ToList();
     }
 
     /// <summary>Sends a command and waits for its answer.</summary>
