@@ -16,22 +16,24 @@ public class PictureTests
         return game.Start(settings);
     }
 
+    private static string Hangers(uint team, bool fix)
+    {
+        using var game = WithBlueKit(("Fixes/DressingRoomKitColors", fix));
+        return game.Do($"dressingroom {team}", $"hangers {team}:");
+    }
+
     [Fact]
     public void DressingRoomShowsGraphicsKitsInTheirColours()
     {
-        using (var game = WithBlueKit())
-            game.Do("dressingroom 1008", "hangers 1008: #0000FF");
-        using (var game = WithBlueKit(("Fixes/DressingRoomKitColors", "false")))
-            game.Do("dressingroom 1008", "hangers 1008: #FF00FF");
+        Assert.EndsWith("#0000FF", Hangers(1008, true));
+        Assert.EndsWith("#FF00FF", Hangers(1008, false));
     }
 
     [Fact]
     public void DressingRoomLeavesTheGamesOwnKits()
     {
-        using (var game = WithBlueKit())
-            game.Do("dressingroom 1001", "hangers 1001: #1C3F94");
-        using (var game = WithBlueKit(("Fixes/DressingRoomKitColors", "false")))
-            game.Do("dressingroom 1001", "hangers 1001: #1C3F94");
+        Assert.EndsWith("#1C3F94", Hangers(1001, true));
+        Assert.EndsWith("#1C3F94", Hangers(1001, false));
     }
 
     private static async Task<(string Header, ImageResult Image)> Logo(GameRun game, long id)

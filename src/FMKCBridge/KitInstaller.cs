@@ -64,10 +64,7 @@ public sealed class KitInstaller
                 string name = path[(path.LastIndexOf('/') + 1)..];
                 string extension = Path.GetExtension(name).ToLowerInvariant();
                 if (name.Length == 0) continue;
-                // Hidden files (and macOS's __MACOSX copies) would otherwise pass as pictures.
-                if (name.StartsWith('.') || path.StartsWith("__MACOSX/", StringComparison.OrdinalIgnoreCase) || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
-                    result.Warnings.Add($"passed over {path}: a hidden or unusable file");
-                else if (PictureTypes.Contains(extension))
+                if (PictureTypes.Contains(extension))
                 {
                     if (!pictures.TryAdd(name, Read(entry))) result.Warnings.Add($"passed over {path}: a second picture named {name}");
                 }
