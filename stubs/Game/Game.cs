@@ -7,14 +7,9 @@ namespace GameStandIn;
 public static partial class Game
 {
     /// Loads the world into native memory and starts the game's subsystems: data bindings, resources (the graphics folder's configs), panels and their history.
-    /// A second start replaces the first game.
     public static void Start(string worldFile, string graphicsFolder)
     {
         World.Load(worldFile);
-        Screens.Reset();
-        foreach (var old in UnityEngine.Object.FindObjectsOfType<BindingSubsystem>()) UnityEngine.Object.Destroy(old);
-        foreach (var old in UnityEngine.Object.FindObjectsOfType<PanelManager>()) UnityEngine.Object.Destroy(old);
-        foreach (var old in UnityEngine.Object.FindObjectsOfType<PanelHistoryManagerModule>()) UnityEngine.Object.Destroy(old);
         UnityEngine.Object.Register(new BindingSubsystem(IntPtr.Zero) { name = "BindingSubsystem" });
         UnityEngine.Object.Register(new PanelManager(IntPtr.Zero) { name = "PanelManager" });
         var history = new PanelHistoryManagerModule(IntPtr.Zero) { name = "PanelHistoryManagerModule" };

@@ -12,13 +12,8 @@ public static partial class Game
 {
     private static readonly string[] MatchKits = { "home", "away", "third" };
 
-    /// <summary>Creates the live ResourcesSubsystem (replacing an earlier one), its map read from the graphics folder's configs.</summary>
-    internal static void StartResources(string graphicsFolder)
-    {
-        foreach (var old in UnityEngine.Object.FindObjectsOfType<ResourcesSubsystem>())
-            UnityEngine.Object.Destroy(old);
-        ResourcesSubsystem.Create(graphicsFolder);
-    }
+    /// <summary>Creates the live ResourcesSubsystem, its map read from the graphics folder's configs.</summary>
+    internal static void StartResources(string graphicsFolder) => ResourcesSubsystem.Create(graphicsFolder);
 
     /// <summary>
     /// Prepares a match's characters as the game does: per team a keeper and two players through the batch

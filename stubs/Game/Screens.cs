@@ -141,13 +141,5 @@ namespace GameStandIn
             parent.Add(element);
             return element;
         }
-
-        // A new game: no history, no screen.
-        public static void Reset()
-        {
-            if (_document != null) { _document.rootVisualElement = null; UnityEngine.Object.Destroy(_document); }
-            _document = null;
-            _screen = ("other", null, null, false);
-        }
     }
 }

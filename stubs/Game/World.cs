@@ -140,8 +140,6 @@ public sealed class World
                 throw new InvalidDataException($"{file}:{lineNo}: {e.Message}", e);
             }
         }
-        // The old world's memory is zeroed (its objects leave every scan) and reused.
-        Heap.Reset();
         Current = world;
         world.Lay();
         return world;
@@ -322,7 +320,7 @@ public sealed class World
     {
         const int ChunkSize = 4 << 20;
         static readonly List<IntPtr> Chunks = new();
-        static int _chunk, _used;
+        static int _used;
 
         [DllImport("kernel32.dll")]
         static extern IntPtr VirtualAlloc(IntPtr address, IntPtr size, uint type, uint protect);
@@ -333,28 +331,15 @@ public sealed class World
             if (size > ChunkSize) throw new InvalidOperationException("object too large for the world heap");
             if (Chunks.Count == 0 || _used + size > ChunkSize)
             {
-                if (Chunks.Count > 0) _chunk++;
+                var hint = Chunks.Count == 0 ? (IntPtr)0x10000000 : Chunks[^1] + ChunkSize;
+                var chunk = VirtualAlloc(hint, (IntPtr)ChunkSize, 0x3000, 4);
+                if (chunk == IntPtr.Zero) throw new OutOfMemoryException("VirtualAlloc gave no memory for the world");
+                Chunks.Add(chunk);
                 _used = 0;
-                if (_chunk == Chunks.Count)
-                {
-                    var hint = Chunks.Count == 0 ? (IntPtr)0x10000000 : Chunks[^1] + ChunkSize;
-                    var chunk = VirtualAlloc(hint, (IntPtr)ChunkSize, 0x3000, 4);
-                    if (chunk == IntPtr.Zero) throw new OutOfMemoryException("VirtualAlloc gave no memory for the world");
-                    Chunks.Add(chunk);
-                }
             }
-            var at = Chunks[_chunk] + _used;
+            var at = Chunks[^1] + _used;
             _used += size;
             return at;
-        }
-
-        public static void Reset()
-        {
-            var zeros = new byte[64 << 10];
-            for (var i = 0; i < Chunks.Count && i <= _chunk; i++)
-                for (var done = 0; done < (i < _chunk ? ChunkSize : _used); done += zeros.Length)
-                    Marshal.Copy(zeros, 0, Chunks[i] + done, zeros.Length);
-            _chunk = _used = 0;
         }
     }
 }
