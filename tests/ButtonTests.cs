@@ -1,3 +1,5 @@
+using System.Diagnostics;
+
 namespace Tests;
 
 /// Kit buttons on club and league screens (issue 5).
@@ -59,9 +61,12 @@ public class ButtonTests
     public async Task ScreensDecideWhatTheButtonsAreFor()
     {
         using var game = new GameRun().Start();
-        // A team's page is a club screen too.
+        // A team's page is a club screen too; its kits are read under Club, so the read doesn't wait
+        // out the 1.5 s it gives missing colours.
         game.Do("team 2002", "screen: team 2002");
+        var reading = Stopwatch.StartNew();
         game.WaitFor("club on screen: 2002 Castelmar");
+        Assert.True(reading.Elapsed < TimeSpan.FromSeconds(1.4), $"read in {reading.Elapsed}");
         game.Do("other", "screen");
         await Task.Delay(1000);
         Assert.Null((await game.Get("/v1/status"))["team"]);

@@ -519,6 +519,7 @@ public static partial class GoalkeeperKits
                 if (!ImageConversion.LoadImage(texture, File.ReadAllBytes(path), false))
                 {
                     PluginLog.Warn($"goalkeeper kits: {path} isn't a picture the game can read");
+                    UnityEngine.Object.Destroy(texture);
                     return;
                 }
                 // The flag keeps Unity's unused-asset sweep from unloading the picture while it is

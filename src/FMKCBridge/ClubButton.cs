@@ -165,8 +165,10 @@ namespace FMKCBridge
                 FM27Plugins.PluginLog.Warn(
                     _league ? "no league on this screen" : "no club on this screen");
                 // A click made before the read can't be served, so the pending kit is dropped
-                // rather than left for a later screen.
+                // rather than left for a later screen; the last screen's club or league goes too.
                 _openWhenRead = null;
+                CurrentTeam = null;
+                _currentLeague = null;
                 return;
             }
 
@@ -184,6 +186,9 @@ namespace FMKCBridge
 
             if (reading.Id == null)
             {
+                // Not this screen's: a click then reads again rather than open the last one.
+                CurrentTeam = null;
+                _currentLeague = null;
                 FM27Plugins.PluginLog.Warn(
                     _league ? "the game didn't give the league's id" : "the game didn't give the club's id");
                 return;

@@ -99,12 +99,12 @@ sealed class ClubReader
 				foreach (string root in new[] { "MainTeam.", "Club.MainTeam." })
 				{
 					Bind($"{path}.{root}Kit{capital}", value => OnKit(type, value));
+					foreach (var field in ColourFields)
+					{
+						Bind($"{path}.{root}Kit{capital}.{field}", value => OnColour(type, field, value));
+					}
+					Bind($"{path}.{root}Kit{capital}.KitShirtStyle", value => OnStyle(type, value));
 				}
-				foreach (var field in ColourFields)
-				{
-					Bind($"{path}.MainTeam.Kit{capital}.{field}", value => OnColour(type, field, value));
-				}
-				Bind($"{path}.MainTeam.Kit{capital}.KitShirtStyle", value => OnStyle(type, value));
 			}
 		}
 		catch (Exception ex)
