@@ -172,7 +172,7 @@ namespace SI.Core
             }
         }
 
-        private static string Rgba(uint argb) => Rgba(new Color32((byte)(argb >> 16), (byte)(argb >> 8), (byte)argb, (byte)(argb >> 24)));
+        private static string Rgba(uint argb) => Rgba(World.ToColour32(argb));
         private static string Rgba(Color32 c) => $"RGBA({c.r}, {c.g}, {c.b}, {c.a})";
     }
 }

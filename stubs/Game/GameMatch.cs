@@ -71,7 +71,7 @@ public static partial class Game
             if (shirt == null)
                 return $"hangers {teamId}: no home kit";
             kit = new Texture2D(16, 16, TextureFormat.RGBA32, false) { name = $"kit {teamId} home" };
-            kit.SetPixels32(Enumerable.Repeat(ArgbColour(shirt[1]), 16 * 16).ToArray());
+            kit.SetPixels32(Enumerable.Repeat(World.ToColour32(shirt[1]), 16 * 16).ToArray());
             kit.Apply();
         }
         var hung = new KitHangerView().CopyKitTexture(kit, fromGraphicsFolder);
@@ -97,12 +97,10 @@ public static partial class Game
         var shirt = club.KitColours(family, 1);
         return new PlayerKitSetup
         {
-            shirtBackgroundColor = shirt == null ? default : ArgbColour(shirt[1]),
-            shirtForegroundColor = shirt == null ? default : ArgbColour(shirt[0]),
+            shirtBackgroundColor = shirt == null ? default : World.ToColour32(shirt[1]),
+            shirtForegroundColor = shirt == null ? default : World.ToColour32(shirt[0]),
         };
     }
-
-    private static Color32 ArgbColour(uint argb) => new((byte)(argb >> 16), (byte)(argb >> 8), (byte)argb, (byte)(argb >> 24));
 
     private static string RgbText(Color colour)
     {

@@ -180,7 +180,7 @@ public sealed class World
     static uint Colour(string hex) =>
         hex.Length == 7 && hex[0] == '#' ? 0xFF000000 | uint.Parse(hex[1..], NumberStyles.HexNumber) : throw new FormatException("not a #RRGGBB colour: " + hex);
 
-    static Color32 ToColour32(uint argb) => new((byte)(argb >> 16), (byte)(argb >> 8), (byte)argb, (byte)(argb >> 24));
+    internal static Color32 ToColour32(uint argb) => new((byte)(argb >> 16), (byte)(argb >> 8), (byte)argb, (byte)(argb >> 24));
 
     // --- the native layout (offsets as the plug-in's ClubMemory and GameKits read them) ---
 
