@@ -87,7 +87,7 @@ static partial class ClubMemory
     {
         var tag = BitConverter.ToUInt32(block, TagOffset);
         var flags = BitConverter.ToUInt32(block, FlagOffset);
-        var kit = (int)(tag >> UidB & 0xff);
+        var kit = (int)(tag >> 16 & 0xff);
         // Outfield kits 0 to 2 keep their number; anything else is moved up by 3, so goalkeeper
         // kits are 3 and above. For example, kit byte 1 without the outfield flag gives kit 4. The
         // part is the low four bits of the tag's top byte.

@@ -174,7 +174,7 @@ public sealed class BridgeApi
 					if (value?["colors"] is not System.Text.Json.Nodes.JsonArray five || five.Count < 5) continue;
 					// Design may be any non-negative int, back style only 0 to 2; anything else
 					// becomes null.
-					parts[index] = (five.Take(5).Select(c => GameKits.Colour(c?.GetValue<string>())).ToArray(), Number(value["design"], int.MaxValue), Number(value["backStyle"], 2));
+					parts[index] = (five.Take(5).Select(c => GameKits.Colour(c?.GetValue<string>())).ToArray(), Number(value["design"], int.MaxValue), Number(value["backStyle"], GameKits.MaxBackStyle));
 				}
 				var names = await GameKits.WriteColours(uint.Parse(kit.TeamId), GameKits.Families[slot], parts);
 				PluginLog.Info($"colours: {kit.TeamId} {slot} {string.Join(", ", names)}");

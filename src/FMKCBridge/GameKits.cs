@@ -165,7 +165,7 @@ internal static class GameKits
     {
         var owner = KitOwner(club, women);
         if (owner == 0 || owner == club) return null;
-        var id = ClubMemory.TryRead(owner + 12, 4);
+        var id = ClubMemory.TryRead(owner + ClubMemory.UidA, 4);
         return id == null ? null : new ClubRef
         {
             Id = BitConverter.ToUInt32(id, 0).ToString(),
@@ -210,7 +210,7 @@ internal static class GameKits
         foreach (var record in ClubMemory.PointerList(club + AffiliationList, MaxAffiliations) ?? new())
         {
             // 49 bytes reach the type byte at offset 48.
-            var d = ClubMemory.TryRead(record, 49);
+            var d = ClubMemory.TryRead(record, AffiliationType + 1);
             if (d != null) all.Add((BitConverter.ToUInt64(d, AffiliationParent), BitConverter.ToUInt64(d, AffiliationChild),
                 BitConverter.ToUInt32(d, AffiliationFlags), d[AffiliationType]));
         }
@@ -292,8 +292,8 @@ internal static class GameKits
                 kits[kind] = new KitColours
                 {
                     Background = Hex(Colour(1)), Foreground = Hex(Colour(0)), Outline = Hex(Colour(2)),
-                    Style = (int)BitConverter.ToUInt32(data, ColoursSize),
-                    BackStyle = (int)(BitConverter.ToUInt32(data, 32) >> 28),
+                    Style = (int)BitConverter.ToUInt32(data, DesignOffset),
+                    BackStyle = (int)(BitConverter.ToUInt32(data, ClubMemory.TagOffset) >> 28),
                 };
             else if (part == ClubMemory.Parts["shorts"] || part == ClubMemory.Parts["socks"])
                 (part == ClubMemory.Parts["shorts"] ? shorts : socks)[family] = new PartColours
@@ -377,21 +377,21 @@ internal static class GameKits
             var done = new List<string>();
             foreach (var block in ClubMemory.KitBlocks(club))
             {
-                var header = ClubMemory.Read(block, 40);
+                var header = ClubMemory.Read(block, ClubMemory.BlockSize);
                 var (f, part) = ClubMemory.Identify(header);
                 if (f != family || !parts.TryGetValue(part, out var paint)) continue;
                 // Without a style, the style word is left as it is.
-                var data = new byte[paint.Item2 == null ? 20 : 24];
+                var data = new byte[paint.Item2 == null ? ColoursSize : DesignOffset + 4];
                 // The colour array must hold at least five entries.
                 for (var i = 0; i < 5; i++) BitConverter.GetBytes(paint.Item1[i]).CopyTo(data, i * 4);
-                if (paint.Item2 != null) BitConverter.GetBytes(paint.Item2.Value).CopyTo(data, 20);
+                if (paint.Item2 != null) BitConverter.GetBytes(paint.Item2.Value).CopyTo(data, DesignOffset);
                 Write(block, data);
                 // Each write is read back, and a mismatch throws after earlier parts have already
                 // been written.
                 if (!ClubMemory.Read(block, data.Length).SequenceEqual(data))
                     throw new InvalidOperationException($"kit part {part} didn't take the colours");
                 if (paint.Item3 != null && part == ClubMemory.Parts["shirt"])
-                    WriteBackStyle(block, BitConverter.ToUInt32(header, 32), paint.Item3.Value);
+                    WriteBackStyle(block, BitConverter.ToUInt32(header, ClubMemory.TagOffset), paint.Item3.Value);
                 // Parts that don't match the family or aren't in the request are skipped, so an
                 // empty result means nothing was written.
                 done.Add(ClubMemory.Parts.First(p => p.Value == part).Key);
@@ -406,14 +406,14 @@ internal static class GameKits
     /// </summary>
     private static void WriteBackStyle(ulong block, uint tag, int backStyle)
     {
-        // Keeps the tag's low 28 bits and shifts the back style up by 28 (the constant is 0x1C)
-        // into the top four bits; only the style's low four bits survive. For example, tag
-        // 0x1234ABCD with back style 2 gives 0x2234ABCD.
-        var value = (tag & 0x0FFFFFFF) | ((uint)backStyle << AffiliationFlags);
+        // Keeps the tag's low 28 bits and shifts the back style up by 28 into the top four bits;
+        // only the style's low four bits survive. For example, tag 0x1234ABCD with back style 2
+        // gives 0x2234ABCD.
+        var value = (tag & 0x0FFFFFFF) | ((uint)backStyle << 28);
         // An unchanged tag is not rewritten.
         if (value == tag) return;
-        Write(block + 32, BitConverter.GetBytes(value));
-        if (BitConverter.ToUInt32(ClubMemory.Read(block + 32, 4), 0) != value)
+        Write(block + ClubMemory.TagOffset, BitConverter.GetBytes(value));
+        if (BitConverter.ToUInt32(ClubMemory.Read(block + ClubMemory.TagOffset, 4), 0) != value)
             throw new InvalidOperationException("the shirt didn't take the back style");
     }
 
@@ -424,19 +424,18 @@ internal static class GameKits
     /// </summary>
     public static async Task<bool> EnsureKit(uint clubId, int family)
     {
-        const int kitListOffset = 176, kitIdsOffset = 120, blockSize = 40;
         await ClubMemory.Gate.WaitAsync();
         try
         {
             for (var attempt = 0; ; attempt++)
             {
                 var club = ClubMemory.FindClub(clubId);
-                var child = BitConverter.ToUInt64(ClubMemory.Read(club + kitListOffset, 8), 0);
+                var child = BitConverter.ToUInt64(ClubMemory.Read(club + ClubMemory.KitChild, 8), 0);
                 if (child == 0) throw new InvalidOperationException("the club has no kit list in the game");
                 var blocks = ClubMemory.KitBlocks(club);
                 // The kind already exists: nothing to do.
-                if (blocks.Any(b => ClubMemory.Identify(ClubMemory.Read(b, blockSize)).Item1 == family)) return false;
-                var vector = ClubMemory.Read(child + kitIdsOffset, VectorFieldsSize);
+                if (blocks.Any(b => ClubMemory.Identify(ClubMemory.Read(b, ClubMemory.BlockSize)).Item1 == family)) return false;
+                var vector = ClubMemory.Read(child + ClubMemory.VectorBegin, VectorFieldsSize);
                 var begin = BitConverter.ToUInt64(vector, 0);
                 var end = BitConverter.ToUInt64(vector, 8);
                 byte[] existing;
@@ -445,21 +444,21 @@ internal static class GameKits
                 if (end <= begin) existing = Array.Empty<byte>();
                 else existing = ClubMemory.Read(begin, (int)(end - begin));
                 // The new blocks first, then the list, 16-byte aligned.
-                var blocksSize = (NewKitParts.Length * blockSize + 15) & -16;
+                var blocksSize = (NewKitParts.Length * ClubMemory.BlockSize + 15) & -16;
                 // Existing entries are 8-byte pointers. For example, a 48-byte list holds 6
                 // entries, and with 5 new parts that makes 11.
                 var entries = existing.Length / 8 + NewKitParts.Length;
-                // 0x1000 combined with the reserve flag commits the pages as well as reserving
+                // MemCommit combined with the reserve flag commits the pages as well as reserving
                 // them. The size covers the blocks plus one 8-byte pointer per list entry.
                 var memory = VirtualAlloc(
-                    IntPtr.Zero, (IntPtr)(blocksSize + entries * 8), 0x1000 | MemReserve, PageReadWrite);
+                    IntPtr.Zero, (IntPtr)(blocksSize + entries * 8), ClubMemory.MemCommit | MemReserve, PageReadWrite);
                 var address = (ulong)memory.ToInt64();
                 if (address == 0) throw new InvalidOperationException("couldn't allocate memory for the new kit");
                 var list = new byte[entries * 8];
                 existing.CopyTo(list, 0);
                 for (var i = 0; i < NewKitParts.Length; i++)
                 {
-                    var block = address + (ulong)(i * blockSize);
+                    var block = address + (ulong)(i * ClubMemory.BlockSize);
                     Write(block, NewBlock(family, NewKitParts[i]));
                     BitConverter.GetBytes(block).CopyTo(list, existing.Length + i * 8);
                 }
@@ -477,8 +476,8 @@ internal static class GameKits
                 if (await MainThread.Run(() =>
                 {
                     // Replace the list only if it is still exactly as we read it.
-                    if (!ClubMemory.Read(child + kitIdsOffset, VectorFieldsSize).SequenceEqual(vector)) return false;
-                    Write(child + kitIdsOffset, fields);
+                    if (!ClubMemory.Read(child + ClubMemory.VectorBegin, VectorFieldsSize).SequenceEqual(vector)) return false;
+                    Write(child + ClubMemory.VectorBegin, fields);
                     return true;
                 }))
                 {
@@ -495,23 +494,22 @@ internal static class GameKits
 
     private static byte[] NewBlock(int family, int part)
     {
-        const int blockSize = 40;
         // Parts 3 to 5 take black for their last three colours, the others white.
         var rest = part >= 3 && part <= 5 ? 0xFF000000 : 0xFFFFFFFF;
         // The first colour is opaque white and the second is opaque black.
         var colours = new[] { uint.MaxValue, 0xFF000000, rest, rest, rest };
-        var data = new byte[blockSize];
+        var data = new byte[ClubMemory.BlockSize];
         for (var i = 0; i < colours.Length; i++)
             BitConverter.GetBytes(colours[i]).CopyTo(data, i * 4);
         // The style word starts at 1.
-        BitConverter.GetBytes(1).CopyTo(data, 20);
+        BitConverter.GetBytes(1).CopyTo(data, DesignOffset);
         // The header: part and kind, then the outfield flag.
         var kind = family >= 3 ? family - 3 : family;
         // The word at 32 holds the part in bits 24-31 and the kind in bits 16-23. Goalkeeper
         // families 3-5 map to kinds 0-2. For example, family 4, part 2 gives 0x02010000.
-        BitConverter.GetBytes((uint)((part << 24) | (kind << 16))).CopyTo(data, 32);
+        BitConverter.GetBytes((uint)((part << 24) | (kind << 16))).CopyTo(data, ClubMemory.TagOffset);
         // The word at 36 is 0x100 for outfield families 0-2 and 0 for goalkeepers.
-        BitConverter.GetBytes((uint)(family >= 3 ? 0 : 1 << 8)).CopyTo(data, 36);
+        BitConverter.GetBytes(family >= 3 ? 0 : ClubMemory.OutfieldFlag).CopyTo(data, ClubMemory.FlagOffset);
         return data;
     }
 
