@@ -418,7 +418,7 @@ static partial class ClubMemory
     {
         ulong address = 0;
         var length = (IntPtr)Marshal.SizeOf<MemoryBasicInformation>();
-        while (VirtualQuery((IntPtr)(long)address, out var info, length) != IntPtr.Zero)
+        while (VirtualQuery((IntPtr)address, out var info, length) != IntPtr.Zero)
         {
             var start = (ulong)info.BaseAddress.ToInt64();
             var size = (ulong)info.RegionSize.ToInt64();

@@ -386,7 +386,7 @@ public static partial class GoalkeeperKits
     private static string? Pick(TeamKitSetup team, PlayerKitSetup keeperKit, string side)
     {
         long teamId = team.teamID;
-        if ((bool)team.dontUseLicensedKits)
+        if (team.dontUseLicensedKits)
         {
             Log($"{teamId}:{side}:off", $"goalkeeper kits: team {teamId} ({side} side) plays without licensed kits in this match, keeper keeps the game's kit");
             return null;

@@ -33,7 +33,7 @@ public static class Updater
     /// default update URL the manifest and the download sit in.
     public static void Run(ConfigFile config, string version, string page)
     {
-        var defaultUrl = $"https://plugin-updates.example/tools/{page}/fm{(global::FM27Plugins.FM27Plugin.Game)}/";
+        var defaultUrl = $"https://plugin-updates.example/tools/{page}/fm{FM27Plugin.Game}/";
         var autoUpdate = config.Bind("Update", "AutoUpdate", true, "Download and install new versions of the plugin (signed by ZenraTec); they take effect when the game is restarted").Value;
         var updateUrl = config.Bind("Update", "UpdateUrl", "", $"Where updates come from (latest.json and {Name}-{{version}}.dll); empty = {defaultUrl}. https, or http on 127.0.0.1 / localhost for a local test server. Updates have to be signed either way").Value;
         if (string.IsNullOrEmpty(Dll)) { PluginLog.Warn("update: the plugin's DLL path is unknown; not checking for updates"); return; }

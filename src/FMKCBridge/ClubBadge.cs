@@ -89,14 +89,14 @@ internal static class ClubBadge
 
         private void OnLookup(TypedValue? value)
         {
-            var reference = (object?)value is null || value.IsNull ? null : (DynamicReference?)BindableWidgetUtils.GetDynamicReference(value);
+            var reference = value is null || value.IsNull ? null : BindableWidgetUtils.GetDynamicReference(value);
             if (reference is null) return; // not filled in yet
 
             // A reference that is filled in but names another club fails the whole read.
-            if (!((Il2CppSystem.Collections.Generic.Dictionary<uint, TypedValue>)reference).TryGetValue(IdKey, out var id) || id?.AsString() != _clubId.ToString())
+            if (!reference.TryGetValue(IdKey, out var id) || id?.AsString() != _clubId.ToString())
                 throw new InvalidOperationException($"the game's club reference isn't club {_clubId}");
 
-            if (((Il2CppSystem.Collections.Generic.Dictionary<uint, TypedValue>)reference).TryGetValue(NumberKey, out var uid) && long.TryParse(uid?.AsString(), out var number))
+            if (reference.TryGetValue(NumberKey, out var uid) && long.TryParse(uid?.AsString(), out var number))
             { _number = number; Check(); }
         }
 

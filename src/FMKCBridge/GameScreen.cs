@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using FM.UI;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes;
 using SI.Core;
 
 namespace FMKCBridge;
@@ -58,7 +57,7 @@ internal static class GameScreen
         var list = node.Arguments;
         // The argument list's native pointer tells two visits to the same screen id apart; a
         // screen without arguments gives pointer 0.
-        IntPtr pointer = list == null ? IntPtr.Zero : ((Il2CppObjectBase)list).Pointer;
+        IntPtr pointer = list == null ? IntPtr.Zero : list.Pointer;
         return $"{node.m_id}:{pointer.ToInt64():x}";
     }
 
