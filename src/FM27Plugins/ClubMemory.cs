@@ -12,10 +12,10 @@ static partial class ClubMemory
 {
     const string GameModule = "game_plugin.dll";
 
-    internal const int UidA = 0xc, KitChild = 0xb0, VectorBegin = 0x78, BlockSize = 0x28;
+    internal const int IdOffset = 0xc, KitChild = 0xb0, VectorBegin = 0x78, BlockSize = 0x28;
     internal const int TagOffset = 0x20, FlagOffset = 0x24;
     internal const uint OutfieldFlag = 0x100;
-    const int UidB = 0x10, MaxKitBlocks = 1024, ChunkSize = 4 << 20, MinInstances = 100, SampleSize = 64, RecordObjectOffset = 0x30;
+    const int IdCopyOffset = 0x10, MaxKitBlocks = 1024, ChunkSize = 4 << 20, MinInstances = 100, SampleSize = 64, RecordObjectOffset = 0x30;
 
     static ulong _clubVtable, _recordVtable;
 
@@ -173,8 +173,8 @@ static partial class ClubMemory
         var data = TryRead(address, RecordObjectOffset + 8);
         return data != null &&
                BitConverter.ToUInt64(data, 0) == _recordVtable &&
-               BitConverter.ToUInt32(data, UidA) == clubId &&
-               BitConverter.ToUInt32(data, UidB) == clubId &&
+               BitConverter.ToUInt32(data, IdOffset) == clubId &&
+               BitConverter.ToUInt32(data, IdCopyOffset) == clubId &&
                BitConverter.ToUInt64(data, RecordObjectOffset) == club;
     }
 
@@ -199,11 +199,11 @@ static partial class ClubMemory
 
     static bool IsClub(ulong address, uint clubId)
     {
-        var data = TryRead(address, UidB + 4);
+        var data = TryRead(address, IdCopyOffset + 4);
         return data != null &&
                BitConverter.ToUInt64(data, 0) == _clubVtable &&
-               BitConverter.ToUInt32(data, UidA) == clubId &&
-               BitConverter.ToUInt32(data, UidB) == clubId;
+               BitConverter.ToUInt32(data, IdOffset) == clubId &&
+               BitConverter.ToUInt32(data, IdCopyOffset) == clubId;
     }
 
     internal static List<ulong> KitBlocks(ulong club)
@@ -333,10 +333,10 @@ static partial class ClubMemory
         {
             var candidate = BitConverter.ToUInt64(bytes, offset);
             if (!vtable(candidate)) return;
-            var id = BitConverter.ToUInt32(bytes, offset + UidA);
-            // An id of 0 is rejected. The same id at both UidA and UidB is what marks a candidate
-            // object.
-            if (id == 0 || id != BitConverter.ToUInt32(bytes, offset + UidB)) return;
+            var id = BitConverter.ToUInt32(bytes, offset + IdOffset);
+            // An id of 0 is rejected. The same id at both IdOffset and IdCopyOffset is what marks a
+            // candidate object.
+            if (id == 0 || id != BitConverter.ToUInt32(bytes, offset + IdCopyOffset)) return;
             // Scan visits chunks in parallel, so adding to the shared dictionary needs the lock.
             lock (found)
             {
@@ -403,9 +403,9 @@ static partial class ClubMemory
                 if (!ReadProcessMemory(Self, (IntPtr)chunk.Start, buffer, (IntPtr)chunk.Length, out var read) ||
                     (long)read < chunk.Length)
                     return buffer;
-                // The bound keeps the visitor's read of the second id copy, at UidB + 4 bytes past
-                // the offset, inside the chunk.
-                for (var offset = 0; offset + UidB + 4 <= chunk.Length; offset += 8)
+                // The bound keeps the visitor's read of the second id copy, at IdCopyOffset + 4 bytes
+                // past the offset, inside the chunk.
+                for (var offset = 0; offset + IdCopyOffset + 4 <= chunk.Length; offset += 8)
                     visit(chunk.Start + (ulong)offset, buffer, offset);
                 return buffer;
             },

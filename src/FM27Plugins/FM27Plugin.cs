@@ -40,8 +40,8 @@ public abstract class FM27Plugin : BasePlugin
     {
         // TrimEndingDirectorySeparator matters: with a trailing separator GetFileName returns an
         // empty string and the folder-name check never matches.
-        var dataFolder = Path.GetFileName(Path.TrimEndingDirectorySeparator(Paths.GameRootPath));
-        var major = System.Text.RegularExpressions.Regex.Match(dataFolder ?? "", @"Football Manager (\d\d)\b");
+        var gameFolder = Path.GetFileName(Path.TrimEndingDirectorySeparator(Paths.GameRootPath));
+        var major = System.Text.RegularExpressions.Regex.Match(gameFolder ?? "", @"Football Manager (\d\d)\b");
         if (major.Success) return major.Groups[1].Value;
         // Fallback reads the first two digits before a dot, so a version such as "27.1" gives "27"
         // and a single-digit major gives null.

@@ -44,11 +44,11 @@ public static class Updater
 
         // A base without a trailing slash would lose its last path segment when new Uri(baseUri,
         // "latest.json") resolves against it.
-        var base_ = string.IsNullOrWhiteSpace(updateUrl) ? defaultUrl : updateUrl.Trim();
-        if (!base_.EndsWith('/')) base_ += "/";
+        var baseUrl = string.IsNullOrWhiteSpace(updateUrl) ? defaultUrl : updateUrl.Trim();
+        if (!baseUrl.EndsWith('/')) baseUrl += "/";
         // Http is just for a local test server; a remote UpdateUrl must be https (the signature is the trust check later, this is defence in depth)
-        if (!Uri.TryCreate(base_, UriKind.Absolute, out var baseUri) || (baseUri.Scheme != Uri.UriSchemeHttps && (baseUri.Scheme != Uri.UriSchemeHttp || !baseUri.IsLoopback)))
-        { PluginLog.Warn($"update: UpdateUrl {base_} has to be https (or http on 127.0.0.1 / localhost); not checking for updates"); return; }
+        if (!Uri.TryCreate(baseUrl, UriKind.Absolute, out var baseUri) || (baseUri.Scheme != Uri.UriSchemeHttps && (baseUri.Scheme != Uri.UriSchemeHttp || !baseUri.IsLoopback)))
+        { PluginLog.Warn($"update: UpdateUrl {baseUrl} has to be https (or http on 127.0.0.1 / localhost); not checking for updates"); return; }
         // Fire and forget: Check catches everything itself, so nothing escapes into the caller.
         _ = Check(baseUri, version);
     }

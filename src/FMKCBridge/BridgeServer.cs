@@ -274,13 +274,13 @@ public sealed class BridgeServer : IDisposable
     {
         // Raw bytes take precedence over Json; with neither, the body is empty and Content-Length
         // is 0.
-        var headerBytes = response.Bytes ?? (response.Json is null ? [] : JsonSerializer.SerializeToUtf8Bytes(response.Json, Json));
+        var body = response.Bytes ?? (response.Json is null ? [] : JsonSerializer.SerializeToUtf8Bytes(response.Json, Json));
         var contentType = response.ContentType ?? (response.Json is not null ? "application/json; charset=utf-8" : null);
 
         var sb = new StringBuilder();
         sb.Append($"HTTP/1.1 {response.Status} {Reason(response.Status)}\r\n");
         if (contentType is not null) sb.Append($"Content-Type: {contentType}\r\n");
-        sb.Append($"Content-Length: {headerBytes.Length}\r\n");
+        sb.Append($"Content-Length: {body.Length}\r\n");
         sb.Append("Cache-Control: no-store\r\n");
         // Every connection serves one request, so the client is told the connection will close.
         sb.Append("Connection: close\r\n");
@@ -309,7 +309,7 @@ public sealed class BridgeServer : IDisposable
         // The status line and headers are plain ASCII, so header values must not contain other
         // characters.
         await stream.WriteAsync(Encoding.ASCII.GetBytes(sb.ToString()));
-        await stream.WriteAsync(headerBytes);
+        await stream.WriteAsync(body);
     }
 
     private static string Reason(int status) => status switch

@@ -476,11 +476,11 @@ namespace FMKCBridge
 
             _textClasses = TextClasses(model);
 
-            var icon = new Label("FM Kit Creator");
-            icon.ClearClassList();
-            _textClasses.ForEach(icon.AddToClassList);
-            icon.style.marginBottom = 6;
-            strip.Add(icon);
+            var title = new Label("FM Kit Creator");
+            title.ClearClassList();
+            _textClasses.ForEach(title.AddToClassList);
+            title.style.marginBottom = 6;
+            strip.Add(title);
 
             _segments = new VisualElement();
             _segments.style.flexDirection = FlexDirection.Row;
@@ -493,21 +493,21 @@ namespace FMKCBridge
         // row, with the game's gradient over it where that can be made.
         private static VisualElement Backdrop()
         {
-            var def = new VisualElement();
-            def.AddToClassList(PrimaryButtonClass);
-            def.pickingMode = PickingMode.Ignore;
-            Fill(def);
+            var backdrop = new VisualElement();
+            backdrop.AddToClassList(PrimaryButtonClass);
+            backdrop.pickingMode = PickingMode.Ignore;
+            Fill(backdrop);
 
             // Through style, which outranks the class's own spacing.
-            def.style.paddingLeft = 0;
-            def.style.paddingRight = 0;
-            def.style.paddingTop = 0;
-            def.style.paddingBottom = 0;
-            def.style.marginLeft = 0;
-            def.style.marginRight = 0;
-            def.style.marginTop = 0;
-            def.style.marginBottom = 0;
-            def.style.overflow = Overflow.Hidden;
+            backdrop.style.paddingLeft = 0;
+            backdrop.style.paddingRight = 0;
+            backdrop.style.paddingTop = 0;
+            backdrop.style.paddingBottom = 0;
+            backdrop.style.marginLeft = 0;
+            backdrop.style.marginRight = 0;
+            backdrop.style.marginTop = 0;
+            backdrop.style.marginBottom = 0;
+            backdrop.style.overflow = Overflow.Hidden;
 
             try
             {
@@ -520,14 +520,14 @@ namespace FMKCBridge
                 gradient.AddToClassList("sigradient");
                 gradient.pickingMode = PickingMode.Ignore;
                 Fill(gradient);
-                def.Add(gradient);
+                backdrop.Add(gradient);
             }
             catch (Exception e)
             {
                 FM27Plugins.PluginLog.Warn($"no gradient behind the kit buttons: {e.GetType().Name}");
             }
 
-            return def;
+            return backdrop;
         }
 
         private static void Fill(VisualElement element)

@@ -165,7 +165,7 @@ internal static class GameKits
     {
         var owner = KitOwner(club, women);
         if (owner == 0 || owner == club) return null;
-        var id = ClubMemory.TryRead(owner + ClubMemory.UidA, 4);
+        var id = ClubMemory.TryRead(owner + ClubMemory.IdOffset, 4);
         return id == null ? null : new ClubRef
         {
             Id = BitConverter.ToUInt32(id, 0).ToString(),
