@@ -80,8 +80,8 @@ public sealed class BridgeApi
 				return BridgeResponse.Ok(new
 				{
 					ok = true,
-					plugin = "FM Kit Creator Connect",
-					version = "0.20.1",
+					plugin = Plugin.Name,
+					version = Plugin.Version,
 					bundled = Updater.Installed,
 					game = "FM27",
 					team = _team(),

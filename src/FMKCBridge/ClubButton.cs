@@ -454,11 +454,8 @@ namespace FMKCBridge
             _bar.pickingMode = PickingMode.Ignore;
 
             // Added to the layer, not the anchor, so the absolute position is measured from the
-            // layer's bounds in Place.
+            // layer's bounds in Place, which positions the bar next to the anchor each frame.
             layer.Add(_bar);
-
-            // Place() positions the bar next to the anchor each frame.
-            var bar = _bar;
 
             var strip = new VisualElement();
             strip.style.flexDirection = FlexDirection.Column;
@@ -472,7 +469,7 @@ namespace FMKCBridge
             strip.tooltip = "Make a kit for this club in FM Kit Creator";
             // Added first so the label and segments draw above it.
             strip.Add(Backdrop());
-            bar.Add(strip);
+            _bar.Add(strip);
 
             _textClasses = TextClasses(model);
 

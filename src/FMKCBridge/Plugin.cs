@@ -60,9 +60,7 @@ public class Plugin : FM27Plugins.FM27Plugin
         // Reload and Button are assigned before the MainThread component is added, so they are
         // already in place when it starts running.
         MainThread.Reload = new GameReload();
-        MainThread.Button = new ClubButton(
-            (team, kit) => Open(team, kit),
-            league => OpenLeague(league));
+        MainThread.Button = new ClubButton(Open, OpenLeague);
         MainThread.Instance = AddComponent<MainThread>();
 
         var api = new BridgeApi(installer,
