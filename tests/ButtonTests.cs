@@ -2,7 +2,7 @@ using System.Diagnostics;
 
 namespace Tests;
 
-/// Kit buttons on club and league screens (issue 5).
+/// Kit buttons on club and league screens.
 public class ButtonTests
 {
     [Fact]

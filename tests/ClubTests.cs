@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 
 namespace Tests;
 
-/// Clubs, a club and a league, read from the game's memory (issue 3).
+/// Clubs, a club and a league, read from the game's memory.
 public class ClubTests
 {
     [Fact]

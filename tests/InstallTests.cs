@@ -5,7 +5,7 @@ using System.Text.Json.Nodes;
 
 namespace Tests;
 
-/// Kit installs from the creator, and reloads (issue 4).
+/// Kit installs from the creator, and reloads.
 public class InstallTests
 {
     private static readonly string[] Shirt = ["#FFFFFF", "#0000FF", "#000080", "#111111", "#222222"];

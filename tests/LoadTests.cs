@@ -3,7 +3,7 @@ using System.Text;
 
 namespace Tests;
 
-/// Loading in the game, the bridge's rules and the updater (issue 2).
+/// Loading in the game, the bridge's rules and the updater.
 public class LoadTests
 {
     [Fact]

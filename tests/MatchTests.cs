@@ -1,6 +1,6 @@
 namespace Tests;
 
-/// Goalkeeper kits in 3D matches (issue 6).
+/// Goalkeeper kits in 3D matches.
 public class MatchTests
 {
     /// A config in the graphics folder mapping goalkeeper kits to pictures beside it.

@@ -3,7 +3,7 @@ using StbImageSharp;
 
 namespace Tests;
 
-/// The dressing room's kit colours (issue 7) and club badges as PNG (issue 8).
+/// The dressing room's kit colours and club badges as PNG.
 public class PictureTests
 {
     private static GameRun WithBlueKit(params (string, object)[] settings)
